@@ -83,7 +83,9 @@ namespace ObleRio.NiyeYavas
             try
             {
                 var sw = System.Diagnostics.Stopwatch.StartNew();
-                var he = System.Net.Dns.GetHostEntry(srv);
+                // An empty name would resolve this computer itself, so it goes in as null and
+                // fails like a name that is not found.
+                var he = System.Net.Dns.GetHostEntry(srv == "" ? null : srv);
                 sw.Stop();
                 n.Netice = srv + " → " + string.Join(", ", he.AddressList.Take(2).Select(a => a.ToString())) + string.Format("  ({0} ms)", sw.ElapsedMilliseconds);
                 // The lookup time includes any resolver cache, so a repeat run may score higher
@@ -106,8 +108,9 @@ namespace ObleRio.NiyeYavas
                 for (int i = 0; i < 4; i++)
                 {
                     // A failed or timed-out send is swallowed so the remaining tries still run;
-                    // only successful replies count towards sum, mx and ok.
-                    try { var r = p.Send(srv, 1000); if (r.Status == IPStatus.Success) { sum += r.RoundtripTime; mx = Math.Max(mx, r.RoundtripTime); ok++; } }
+                    // only successful replies count towards sum, mx and ok. An empty name would
+                    // ping this computer itself, so it goes in as null and fails.
+                    try { var r = p.Send(srv == "" ? null : srv, 1000); if (r.Status == IPStatus.Success) { sum += r.RoundtripTime; mx = Math.Max(mx, r.RoundtripTime); ok++; } }
                     catch { }
                 }
                 // No reply at all still scores 10 of 35 and counts as "orta", because ICMP may be

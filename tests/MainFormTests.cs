@@ -95,6 +95,8 @@ namespace ObleRio.NiyeYavas.Tests
                 Assert.Single(Texts(f, "     → Server adı DNS-də tapılmadı"));
                 Assert.StartsWith("✘  SMB protokol versiyası:  SMB1 klient aktivdir", rows[2]);
                 Assert.Contains("DNS:0 · Şəbəkə:10 · SMB:3", f.Status);
+                Check(f, ""); // an empty field names no server, so this computer must not answer for it
+                Assert.Contains("DNS:0 · Şəbəkə:10", f.Status);
             }
             finally { Registry.LocalMachine.DeleteSubKeyTree(key, false); }
         }
