@@ -51,7 +51,9 @@ namespace ObleRio.NiyeYavas
             var res = new System.Collections.Generic.List<Nat>();
             try
             {
-                string srv = _server.Text.Trim();
+                // An empty field names no server: as null it fails the DNS lookup and the pings
+                // instead of reaching this computer itself.
+                string srv = _server.Text.Trim(); if (srv == "") srv = null;
                 // The checks run one after another off the UI thread and are added in a fixed
                 // order. This order also sets the display order and the status line. Ram() is
                 // quick, so it runs on the UI thread.
@@ -83,9 +85,7 @@ namespace ObleRio.NiyeYavas
             try
             {
                 var sw = System.Diagnostics.Stopwatch.StartNew();
-                // An empty name would resolve this computer itself, so it goes in as null and
-                // fails like a name that is not found.
-                var he = System.Net.Dns.GetHostEntry(srv == "" ? null : srv);
+                var he = System.Net.Dns.GetHostEntry(srv);
                 sw.Stop();
                 n.Netice = srv + " → " + string.Join(", ", he.AddressList.Take(2).Select(a => a.ToString())) + string.Format("  ({0} ms)", sw.ElapsedMilliseconds);
                 // The lookup time includes any resolver cache, so a repeat run may score higher
@@ -108,9 +108,8 @@ namespace ObleRio.NiyeYavas
                 for (int i = 0; i < 4; i++)
                 {
                     // A failed or timed-out send is swallowed so the remaining tries still run;
-                    // only successful replies count towards sum, mx and ok. An empty name would
-                    // ping this computer itself, so it goes in as null and fails.
-                    try { var r = p.Send(srv == "" ? null : srv, 1000); if (r.Status == IPStatus.Success) { sum += r.RoundtripTime; mx = Math.Max(mx, r.RoundtripTime); ok++; } }
+                    // only successful replies count towards sum, mx and ok.
+                    try { var r = p.Send(srv, 1000); if (r.Status == IPStatus.Success) { sum += r.RoundtripTime; mx = Math.Max(mx, r.RoundtripTime); ok++; } }
                     catch { }
                 }
                 // No reply at all still scores 10 of 35 and counts as "orta", because ICMP may be
