@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using ObleRio.NiyeYavas;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
