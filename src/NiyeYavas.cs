@@ -33,9 +33,8 @@ namespace ObleRio.NiyeYavas
             _score.Dock = DockStyle.Top; _score.Height = 50; _score.Font = new Font("Segoe UI Semibold", 13f);
             _score.ForeColor = Ky.Dark; _score.TextAlign = ContentAlignment.MiddleLeft; _score.Padding = new Padding(2, 0, 0, 0);
 
-            var ln2 = new Panel { Dock = DockStyle.Top, Height = 3, BackColor = Ky.Yellow };
             Body.Controls.Add(_list);
-            Body.Controls.Add(ln2);
+            Body.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 3, BackColor = Ky.Yellow });
             Body.Controls.Add(_score);
             Body.Controls.Add(top);
 
